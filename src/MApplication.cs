@@ -216,11 +216,12 @@ class MApplication
             }
             else if (node["Class"].InnerText == "3") { // Assembly class
                 if (node["ID"] == null) continue;
-                var bnode = node["Components"].FirstChild;
-                if (bnode == null || bnode["Qty_Needed"] == null || bnode["Component_ID"] == null) continue;
-                double qty = Convert.ToDouble(bnode["Qty_Needed"].InnerText);
-                if (qty <= 0) continue;
-                inv.Add( new inv_class(node["ID"].InnerText, bnode["Component_ID"].InnerText, qty) );
+                foreach (XmlNode bnode in node["Components"]) {
+                    if (bnode["Qty_Needed"] == null || bnode["Component_ID"] == null) continue;
+                    double qty = Convert.ToDouble(bnode["Qty_Needed"].InnerText);
+                    if (qty <= 0) continue;
+                    inv.Add( new inv_class(node["ID"].InnerText, bnode["Component_ID"].InnerText, qty) );
+                }
             }
         }
         Console.Error.WriteLine("Stock Items: " + comp.Count + " Assembly Items: " + inv.Count);
@@ -228,13 +229,13 @@ class MApplication
 
         // Assign sales order to components based upon inv mapping
         foreach (so_class so2 in so) {
-            inv_class inv1 = inv.Find(delegate (inv_class _inv) { return _inv.ID == so2.ID;});
-            if (inv1 == null) continue;
+            foreach (inv_class inv1 in inv.FindAll(delegate (inv_class _inv) { return _inv.ID == so2.ID;})) {
 
-            int j = comp.FindIndex(delegate (comp_class _comp) { return _comp.ID == inv1.component;});
-            if (j == -1) continue;
+                int j = comp.FindIndex(delegate (comp_class _comp) { return _comp.ID == inv1.component;});
+                if (j == -1) continue;
 
-            comp[j].used += so2.quantity * inv1.qty_needed;
+                comp[j].used += so2.quantity * inv1.qty_needed;
+            }
         }
 
         int rowcolor = 0;

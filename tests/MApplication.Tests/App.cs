@@ -24,9 +24,9 @@ public class App {
 		return "<Item><ID>" + id + "</ID><QuantityOnHand>" + onhand + "</QuantityOnHand><Minimum_Stock>" + min + "</Minimum_Stock><QuantityOnSO>" + onso
 			+ "</QuantityOnSO><QuantityOnPO>" + onpo + "</QuantityOnPO><Class>1</Class><isInactive>" + inactive + "</isInactive></Item>";
 	}
-	public static string Assembly(string id, string component, double qtyNeeded) {
-		return "<Item><ID>" + id + "</ID><Class>3</Class><isInactive>FALSE</isInactive><Components><Component><Component_ID>" + component
-			+ "</Component_ID><Qty_Needed>" + qtyNeeded + "</Qty_Needed></Component></Components></Item>";
+	public static string Assembly(string id, params (string component, double qtyNeeded)[] components) {
+		return "<Item><ID>" + id + "</ID><Class>3</Class><isInactive>FALSE</isInactive><Components>" + string.Concat(components.Select(c => "<Component><Component_ID>"
+			+ c.component + "</Component_ID><Qty_Needed>" + c.qtyNeeded + "</Qty_Needed></Component>")) + "</Components></Item>";
 	}
 	// The sales over the program's window that leave monthsLeft months of stock.
 	public static double SalesFor(double onhand, double monthsLeft) { return Math.Round(onhand * Months / monthsLeft); }

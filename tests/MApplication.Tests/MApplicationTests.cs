@@ -7,12 +7,12 @@ public class MApplicationTests {
 	[Fact]
 	public void ExportsAndListsItemsToReorder() {
 		var app = new App();
-		app.Run(app.Company(Item("BOLT", 1000), Assembly("KIT", "BOLT", 4),
+		app.Run(app.Company(Item("BOLT", 1000), Item("NUT", 1000), Assembly("KIT", ("BOLT", 4), ("NUT", 2)),
 			Order(InWindow, "BOLT", 1000), Order(InWindow, "KIT", 5000), Order(BeforeWindow, "BOLT", 100000)));
 		Assert.True(File.Exists(app.Dir + "peachtree_sales_orders.xml") && File.Exists(app.Dir + "peachtree_inventory.xml"));
 		double used = 1000 + 5000 * 4;
 		string use = (used / Months).ToString("F0"), left = (1000 / used * Months).ToString("F1");
-		Assert.Equal("\"BOLT\",1000," + use + "," + left + "\n", app.Out);
+		Assert.Equal("\"BOLT\",1000," + use + "," + left + "\n\"NUT\",1000," + (10000 / Months).ToString("F0") + "," + (0.1 * Months).ToString("F1") + "\n", app.Out);
 		Assert.EndsWith("<td>BOLT<td>1000<td><td><td>" + use + "<td>" + left + "</tr>", app.Row("BOLT"));
 	}
 
