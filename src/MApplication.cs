@@ -8,9 +8,9 @@ public class so_class {
 	public string ID;
 	public double quantity;
 	public int count;
-	public so_class(string a, double b) {
-		ID = a;
-		quantity = b;
+	public so_class(string id, double qty) {
+		ID = id;
+		quantity = qty;
 		count = 1;
 	}
 }
@@ -18,10 +18,10 @@ public class inv_class {
 	public string ID;
 	public string component;
 	public double qty_needed;
-	public inv_class(string a, string b, double c) {
-		ID = a;
-		component = b;
-		qty_needed = c;
+	public inv_class(string id, string comp, double qty) {
+		ID = id;
+		component = comp;
+		qty_needed = qty;
 	}
 }
 public class comp_class {
@@ -31,13 +31,13 @@ public class comp_class {
 	public double reorder_qty;
 	public double onso;
 	public double onpo;
-	public comp_class(string a, double b, double c, double d, double e) {
-		ID = a;
-		onhand = b;
+	public comp_class(string id, double on_hand, double min, double on_so, double on_po) {
+		ID = id;
+		onhand = on_hand;
 		used = 0;
-		reorder_qty = c;
-		onso = d;
-		onpo = e;
+		reorder_qty = min;
+		onso = on_so;
+		onpo = on_po;
 	}
 }
 
