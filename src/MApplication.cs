@@ -126,7 +126,7 @@ class MApplication
 
 		    // Export Sales Orders
             PeachtreeAccounting.Export exporter = (PeachtreeAccounting.Export)app.CreateExporter( PeachwIEObj.peachwIEObjSalesOrder ); 
-			PeachtreeAccounting.Export export2 = (PeachtreeAccounting.Export)app.CreateExporter(PeachwIEObj.peachwIEObjInventory);
+			PeachtreeAccounting.Export inv_exporter = (PeachtreeAccounting.Export)app.CreateExporter(PeachwIEObj.peachwIEObjInventory);
             Console.Error.WriteLine("Exporting Sales Orders From " + firstDay.ToShortDateString() + " To " + now.ToShortDateString());
             exporter.ClearExportFieldList();
             exporter.SetDateFilterValue(PeachwIEDateFilterOperation.peachwIEDateFilterBetween, firstDay.Date, now.Date);
@@ -144,22 +144,22 @@ class MApplication
             exporter.Export();
 
             Console.Error.WriteLine("Exporting Inventory");
-			export2.ClearExportFieldList();
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_ID);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_DESCRIPTION_SALES);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QUANTITY_ON_HAND);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Minimum_Stock);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Reorder_Quantity);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QuantityOnSO);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QuantityOnPO);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_ItemStatus);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Type);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Class);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_isInactive);
-			export2.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_COST);
-			export2.SetFilename(inv_file);
-			export2.SetFileType(PeachwIEFileType.peachwFileTypeXML);
-			export2.Export();
+			inv_exporter.ClearExportFieldList();
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_ID);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_DESCRIPTION_SALES);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QUANTITY_ON_HAND);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Minimum_Stock);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Reorder_Quantity);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QuantityOnSO);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_QuantityOnPO);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_ItemStatus);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Type);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_Class);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_isInactive);
+			inv_exporter.AddToExportFieldList((short)peachwIEInventoryField.peachwIEInventory_COST);
+			inv_exporter.SetFilename(inv_file);
+			inv_exporter.SetFileType(PeachwIEFileType.peachwFileTypeXML);
+			inv_exporter.Export();
 
             Console.Error.WriteLine("Export took " + DateTime.Now.Subtract(now).TotalMinutes.ToString("F1") + " minutes");
         }
